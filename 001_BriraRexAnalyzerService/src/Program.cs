@@ -43,7 +43,7 @@ namespace BriraRex.Analyzer.Service
                         logging.Services.Add(Microsoft.Extensions.DependencyInjection.ServiceDescriptor.Singleton<Microsoft.Extensions.Logging.ILoggerProvider, HttpLoggerProvider>());
                         logging.AddConsole();
                         logging.AddEventSourceLogger();
-                        logging.AddEventLog();
+                        if (OperatingSystem.IsWindows()) logging.AddEventLog();
                     })
                     .UseWindowsService()
                     .Build()

@@ -10,6 +10,8 @@ namespace BriraRex.Analyzer.Service.Shared;
 public static class DeviceStorageHelper
 {
     private const string RootRegistryKey = @"Software\BriraRex\Analyze\";
+    private static readonly object StorageLock = new();
+    private static string StorageFile => Path.Combine(AnalyzerSettings.WorkingDir, "DeviceStorage.json");
 
     public static string GetValue(string name, Func<string> whenNull)
     {
@@ -30,7 +32,18 @@ public static class DeviceStorageHelper
         }
         else
         {
-            throw new NotImplementedException();
+            lock (StorageLock)
+            {
+                var values = ReadStorage();
+                values.TryGetValue(name, out var stored);
+                if (stored == null && whenNull != null)
+                {
+                    stored = values[name] = whenNull();
+                    File.WriteAllText(StorageFile, JsonSerializer.Serialize(values));
+                }
+
+                return stored;
+            }
         }
     }
 
@@ -49,7 +62,25 @@ public static class DeviceStorageHelper
         }
         else
         {
-            throw new NotImplementedException();
+            lock (StorageLock)
+            {
+                var values = ReadStorage();
+                if (string.IsNullOrWhiteSpace(value))
+                    values.Remove(name);
+                else
+                    values[name] = value;
+
+                File.WriteAllText(StorageFile, JsonSerializer.Serialize(values));
+                return value;
+            }
         }
+    }
+
+    // Off Windows the values live in a JSON file of names and values in WorkingDir.
+    private static Dictionary<string, string> ReadStorage()
+    {
+        return File.Exists(StorageFile)
+            ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(StorageFile))
+            : new Dictionary<string, string>();
     }
 }
