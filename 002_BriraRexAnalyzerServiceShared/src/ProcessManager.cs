@@ -13,7 +13,7 @@ public static class ProcessManager
             workingDir = AnalyzerSettings.WorkingDir;
         }
 
-        Process delProc = new Process()
+        using Process delProc = new Process()
         {
             StartInfo =
             {

@@ -9,11 +9,12 @@ namespace BriraRex.Analyzer.Service.Tests;
 
 public class FileWatcherTests
 {
-    private static FileWatcher StartWatcher(TestApi api, string watcherPath)
+    private static FileWatcher StartWatcher(TestApi api, string watcherPath, Action beforeStart = null)
     {
         var settings = api.Settings(("WatcherPath", watcherPath));
         var watcher = new FileWatcher(NullLogger<FileWatcher>.Instance, settings,
             new ApiClient(NullLogger<ApiClient>.Instance, settings), null);
+        beforeStart?.Invoke();
         watcher.StartAsync(CancellationToken.None);
         return watcher;
     }
@@ -46,22 +47,43 @@ public class FileWatcherTests
     }
 
     [Fact]
-    public async Task RetriesServerErrorsButNotClientErrorsAndKeepsTheFiles()
+    public async Task RetriesServerErrorsButNotClientErrorsAndKeepsTheFilesButNoScrubbedCopy()
     {
         using var api = new TestApi();
         api.Answer = request => request.Text.Contains("filename=server.txt") ? (500, "down") : (400, "refused");
         var watcherPath = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(Path.Combine(watcherPath, "server.txt"), "server");
         File.WriteAllText(Path.Combine(watcherPath, "client.txt"), "client");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "data", "sample.dcm"), Path.Combine(watcherPath, "client.dcm"));
         int Uploads(string name) => api.Requests.Count(r => r.Text.Contains("filename=" + name));
+        var scrubbedCopies = Directory.CreateDirectory(Path.Combine(AnalyzerSettings.WorkingDir, "DICOMAnonymizer")).FullName;
+        var copiesBefore = Directory.GetFiles(scrubbedCopies);
 
         var watcher = StartWatcher(api, watcherPath);
-        await TestApi.Until(() => Uploads("server.txt") >= 3);
+        await TestApi.Until(() => Uploads("server.txt") >= 3 && api.Requests.Any(r => r.Text.Contains("application/dicom")));
         _ = watcher.StopAsync(CancellationToken.None);
 
         Assert.True(Uploads("server.txt") >= 3);
         Assert.Equal(1, Uploads("client.txt"));
         Assert.True(File.Exists(Path.Combine(watcherPath, "server.txt")));
         Assert.True(File.Exists(Path.Combine(watcherPath, "client.txt")));
+        Assert.True(File.Exists(Path.Combine(watcherPath, "client.dcm")));
+        Assert.Equal(copiesBefore, Directory.GetFiles(scrubbedCopies));
+    }
+
+    [Fact]
+    public async Task KeepsPollingAfterTheWatchFolderWasGone()
+    {
+        using var api = new TestApi();
+        var watcherPath = Directory.CreateTempSubdirectory().FullName;
+
+        var watcher = StartWatcher(api, watcherPath, () => Directory.Delete(watcherPath));
+        await Task.Delay(500);
+        Directory.CreateDirectory(watcherPath);
+        File.WriteAllText(Path.Combine(watcherPath, "later.txt"), "later");
+        await TestApi.Until(() => api.Requests.Count == 1, 20);
+        _ = watcher.StopAsync(CancellationToken.None);
+
+        Assert.Contains("filename=later.txt", Assert.Single(api.Requests).Text);
     }
 }

@@ -73,6 +73,7 @@ namespace BriraRex.Analyzer.Service.Workers
             _fileSystemWatcher.Created -= FileSystemWatcherEvent;
 
             _polling = false;
+            workToDo.Set();
             await _pollingTask;
 
             _logger.LogInformation("File Watcher Stopped at: {time}", DateTimeOffset.Now);
@@ -87,6 +88,10 @@ namespace BriraRex.Analyzer.Service.Workers
                 {
 
                     RunFileProcess();
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError("Error Polling {path}: {error}", _watchPath, ex.Message);
                 }
                 finally
                 {
@@ -166,6 +171,7 @@ namespace BriraRex.Analyzer.Service.Workers
             } while (fileLocked);
 
             _logger.LogInformation("Processing {fullPath}", fullPath);
+            string newfullPath = null;
             try
             {
                 if (!Path.HasExtension(fullPath))
@@ -181,7 +187,7 @@ namespace BriraRex.Analyzer.Service.Workers
                     return;
                 }
 
-                var newfullPath = await ScrubPHI(fullPath);
+                newfullPath = await ScrubPHI(fullPath);
 
                 filename = Path.GetFileName(newfullPath);
                 _logger.LogDebug("Uploading {filename}", filename);
@@ -233,6 +239,12 @@ namespace BriraRex.Analyzer.Service.Workers
             {
                 _logger.LogError($"Error Processing {fullPath} \n\n {ex}");
             }
+            finally
+            {
+                //The scrubbed copy is made again on the next try
+                if (newfullPath != null && newfullPath != fullPath)
+                    File.Delete(newfullPath);
+            }
         }
 
         private async Task<string> ScrubPHI(string path)
@@ -256,7 +268,7 @@ namespace BriraRex.Analyzer.Service.Workers
             {
                 _logger.LogDebug("Starting Scrub PHI Process");
                 // Start a new process to execute the external executable
-                System.Diagnostics.Process process = new System.Diagnostics.Process();
+                using System.Diagnostics.Process process = new System.Diagnostics.Process();
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = _config.CurrentValue.LogStoreOutput;
                 process.StartInfo.RedirectStandardError = _config.CurrentValue.LogStoreErrorOutput;
@@ -347,6 +359,7 @@ namespace BriraRex.Analyzer.Service.Workers
         private Task LogUnProcessable(string fullPath)
         {
             //move filepath to error folder.
+            lock (_unprocessedPaths)
             try
             {
                 _unprocessedPaths.Add(fullPath);

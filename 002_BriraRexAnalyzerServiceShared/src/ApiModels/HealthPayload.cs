@@ -23,6 +23,7 @@ public class HealthPayload
 
     public static HealthPayload Current()
     {
+        using var process = Process.GetCurrentProcess();
         return new HealthPayload
         {
             ClientVersion   = AnalyzerSettings.Version,
@@ -31,7 +32,7 @@ public class HealthPayload
             UserName        = ComputerSettings.UserName,
             IpAddress       = ComputerSettings.IpAddress,
             LastHeartbeat   = DateTimeOffset.Now,
-            RamBytes        = Process.GetCurrentProcess().PrivateMemorySize64.ToString(),
+            RamBytes        = process.PrivateMemorySize64.ToString(),
             DiskSpaceBytes  = string.Join(";", ComputerSettings.HardDrives.Select(hdd => $"{hdd.Name}={hdd.AvailableFreeSpace}"))
         };
     }

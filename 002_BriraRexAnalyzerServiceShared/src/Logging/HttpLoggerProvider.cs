@@ -60,7 +60,13 @@ public class HttpLoggerProvider : ILoggerProvider
                 count--;
             }
 
-            await ApiClient.SendLogs(items.ToArray());
+            var response = await ApiClient.SendLogs(items.ToArray());
+            if (!response.Success)
+            {
+                //Keep the batch for the next flush
+                items.ForEach(LogItems.Enqueue);
+                throw new HttpRequestException($"{response.StatusCode} {response.Message}");
+            }
             _lastSent = DateTime.Now;
         }
         catch (Exception e)

@@ -121,7 +121,7 @@ public class ComputerSettings
                     Name = d.Name,
                     AvailableFreeSpace = d.AvailableFreeSpace,
                     TotalSize = d.TotalSize
-                });
+                }).ToList();
             }
             catch (Exception e)
             {
