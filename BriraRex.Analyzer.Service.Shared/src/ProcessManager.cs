@@ -13,21 +13,21 @@ public static class ProcessManager
             workingDir = AnalyzerSettings.WorkingDir;
         }
 
-        using Process delProc = new Process()
+        using Process updaterProcess = new Process()
         {
             StartInfo =
             {
                 UseShellExecute = false,
-                FileName = Path.Combine(workingDir, "BriraRex Updater.exe")
+                FileName = Path.Combine(workingDir, AnalyzerSettings.UpdaterExeName)
             }
         };
 
-        delProc.StartInfo.ArgumentList.Add($"{arguments.Mode.ToString()[0]}");
-        delProc.StartInfo.ArgumentList.Add($"{arguments.StartService}");
-        delProc.StartInfo.ArgumentList.Add($"{arguments.StartConFig}");
-        delProc.StartInfo.ArgumentList.Add($"{arguments.OldVersion}");
-        delProc.StartInfo.ArgumentList.Add($"{arguments.NewVersion}");
-        delProc.StartInfo.ArgumentList.Add($"{arguments.DownloadUrl}");
-        return delProc.Start();
+        updaterProcess.StartInfo.ArgumentList.Add($"{arguments.Mode.ToString()[0]}");
+        updaterProcess.StartInfo.ArgumentList.Add($"{arguments.StartService}");
+        updaterProcess.StartInfo.ArgumentList.Add($"{arguments.StartConFig}");
+        updaterProcess.StartInfo.ArgumentList.Add($"{arguments.OldVersion}");
+        updaterProcess.StartInfo.ArgumentList.Add($"{arguments.NewVersion}");
+        updaterProcess.StartInfo.ArgumentList.Add($"{arguments.DownloadUrl}");
+        return updaterProcess.Start();
     }
 }
