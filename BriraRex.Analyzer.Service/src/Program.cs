@@ -15,7 +15,7 @@ namespace BriraRex.Analyzer.Service
         public static async Task Main(string[] args)
         {
             var configuration = new ConfigurationBuilder()
-                .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true)
+                .AddJsonFile(AnalyzerSettings.SettingsFile, optional: false, reloadOnChange: true)
                 .Build();
 
             try
@@ -24,10 +24,10 @@ namespace BriraRex.Analyzer.Service
                     .ConfigureServices((hostContext, services) =>
                     {
                         //Configure Sub Classes of Settings
-                        services.Configure<AnalyzerSettings>(configuration.GetSection("Analyze"));
+                        services.Configure<AnalyzerSettings>(configuration.GetSection(AnalyzerSettings.SectionName));
                         services.Configure<EventLogSettings>(settings =>
                         {
-                            settings.LogName = "BriraRex Agent";
+                            settings.LogName = AnalyzerSettings.EventLogName;
                             settings.SourceName = "Analyze Service";
                         });
                         services.AddSingleton<ApiClient>();
