@@ -120,24 +120,24 @@ namespace BriraRex.Analyzer.Service.Workers
             }
 
             _logger.LogDebug("Preparing to Process {count} files.", files.Count());
-            Task[] Tasks = files.Select(f => ProcessFile(f)).ToArray();
+            Task[] tasks = files.Select(f => ProcessFile(f)).ToArray();
 
             try
             {
-                Task.WaitAll(Tasks);
-                var successProcessed = Tasks.Count(t => t.Status == TaskStatus.RanToCompletion);
+                Task.WaitAll(tasks);
+                var successProcessed = tasks.Count(t => t.Status == TaskStatus.RanToCompletion);
 
-                _logger.LogTrace($"Event at: {DateTimeOffset.Now} File Process {successProcessed} of {Tasks.Count()} Completed Successfully. ");
+                _logger.LogTrace($"Event at: {DateTimeOffset.Now} File Process {successProcessed} of {tasks.Count()} Completed Successfully. ");
             }
             catch (Exception)
             {
-                var faulted = Tasks.Where(t => t.Status == TaskStatus.Faulted);
+                var faulted = tasks.Where(t => t.Status == TaskStatus.Faulted);
 
                 if (faulted.Any())
                 {
                     _logger.LogWarning(
                         "Processing faulted for {faultedCount} of {total} files. Errors: {errors}",
-                        faulted.Count(), Tasks.Count(), string.Join('\n', faulted.Select(e => e.Exception.Message)));
+                        faulted.Count(), tasks.Count(), string.Join('\n', faulted.Select(e => e.Exception.Message)));
                 }
             }
         }
@@ -253,13 +253,7 @@ namespace BriraRex.Analyzer.Service.Workers
             if (!FileHelper.IsDicomFile(path)
                 && extension.Length <= 6)
             {
-                if (extension.EndsWith(".xls"))
-                {
-                    return path;
-                }
-
                 return path;
-
             }
 
             var output = Path.Combine(AnalyzerSettings.WorkingDir, "DICOMAnonymizer", Guid.NewGuid().ToString() + ".dcm");
