@@ -53,9 +53,7 @@ public class ApiClient
         file.Headers.ContentType = MediaType(payload.FileName);
         content.Add(file, "file", payload.FileName);
 
-        var response = await Post<string>(Endpoints.DicomUpload, content);
-
-        return response;
+        return await Post<string>(Endpoints.DicomUpload, content);
     }
 
     private MediaTypeHeaderValue MediaType(string fileName)
@@ -141,8 +139,7 @@ public class ApiClient
                 Newtonsoft.Json.Linq.JToken.Parse(msg);
                 try
                 {
-                    var data = JsonConvert.DeserializeObject<T>(msg);
-                    baseResponse.Data = data;
+                    baseResponse.Data = JsonConvert.DeserializeObject<T>(msg);
                 }
                 catch (Exception exp)
                 {

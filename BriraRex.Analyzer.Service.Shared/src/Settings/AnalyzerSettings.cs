@@ -40,8 +40,7 @@ public class AnalyzerSettings
             // is made absolute by Path.GetFullPath, which resolves relative paths against the
             // process's current directory.
             if (string.IsNullOrWhiteSpace(value)) return;
-            var dir = Path.GetFullPath(value);
-            watcherPath = dir;
+            watcherPath = Path.GetFullPath(value);
         }
     }
 
