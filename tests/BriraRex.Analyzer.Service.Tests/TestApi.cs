@@ -63,7 +63,7 @@ public sealed class TestApi : IDisposable
 
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(section).Build();
         return new ServiceCollection()
-            .Configure<AnalyzerSettings>(configuration.GetSection("Analyze"))
+            .Configure<AnalyzerSettings>(configuration.GetSection(AnalyzerSettings.SectionName))
             .BuildServiceProvider()
             .GetRequiredService<IOptionsMonitor<AnalyzerSettings>>();
     }
